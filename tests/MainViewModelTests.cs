@@ -14,7 +14,8 @@ public class MainViewModelTests
     private static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
 
     /// <summary>
-    /// Lays the files, given as path and content pairs, in a fresh account folder and signs in to it.
+    /// Lays the files, given as path and content pairs (a path ending in / is an empty folder), in a
+    /// fresh account folder and signs in to it.
     /// </summary>
     private static async Task<MainViewModel> SignIn(params string[] files)
     {
