@@ -22,7 +22,12 @@ namespace Box.V2.Samples.WPF.ViewModels
 
         public async void Execute(object parameter)
         {
-            await _execute(parameter);
+            await ExecuteAsync(parameter);
+        }
+
+        public Task ExecuteAsync(object parameter)
+        {
+            return _execute(parameter);
         }
     }
 }

@@ -50,10 +50,9 @@ namespace Box.V2.Samples.WPF.ViewModels
             {
                 await GetTables();
             });
-            ExecuteCommand(cmd);
-            // Set after ExecuteCommand returns, which may be before the awaited listing has
-            // finished.
+            // Set before the listing, so that an invalid_grant from it clears it again.
             IsLoggedIn = true;
+            await ExecuteCommand(cmd);
         }
 
         #region BoundProperties
@@ -112,12 +111,14 @@ namespace Box.V2.Samples.WPF.ViewModels
             {
                 StringBuilder _BoxFileContent = new StringBuilder();
                 
-                System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_FolderItem.Id);
-                StreamReader _StreamReader = new StreamReader(_BoxFileContent_Stream);
-                string _Temp_Content = _StreamReader.ReadToEnd();
-                _BoxFileContent.Append(_Temp_Content);
-                _BoxFileContent_Stream.Close();
-                _StreamReader.Close();
+                using (System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_FolderItem.Id))
+                using (StreamReader _StreamReader = new StreamReader(_BoxFileContent_Stream))
+                {
+                    string _Temp_Content = _StreamReader.ReadToEnd();
+                    _BoxFileContent.Append(_Temp_Content);
+                    _BoxFileContent_Stream.Close();
+                    _StreamReader.Close();
+                }
 
                 try
                 {
@@ -210,8 +211,12 @@ namespace Box.V2.Samples.WPF.ViewModels
 
                 // The file name comes from the current local time. Spaces, slashes and colons are
                 // replaced, but the format follows the machine's culture, so other characters pass
-                // through as they are.
-                string newFullFilename = System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\" + DateTime.Now.ToString().Replace(" ", "_").Replace("/", "-").Replace(":", "-") + ".csv";
+                // through as they are. A name already taken, by an export within the same second,
+                // gets a number added.
+                string newFileName = System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\" + DateTime.Now.ToString().Replace(" ", "_").Replace("/", "-").Replace(":", "-");
+                string newFullFilename = newFileName + ".csv";
+                for (int n = 2; System.IO.File.Exists(newFullFilename); n++)
+                    newFullFilename = newFileName + "_" + n + ".csv";
                 System.IO.File.AppendAllText(newFullFilename, _newCSVContent.ToString());
 
 
@@ -244,13 +249,12 @@ namespace Box.V2.Samples.WPF.ViewModels
                 {
                     StringBuilder _BoxFileContent = new StringBuilder();
                     
-                    System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_PhotoItem.Id);
-                    
+                    using (System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_PhotoItem.Id))
                     using (var fileStream = System.IO.File.Create(System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\Media\\" + _PhotoItem.Name))
                     {
                         CopyStream(_BoxFileContent_Stream, fileStream);
+                        _BoxFileContent_Stream.Close();
                     }
-                    _BoxFileContent_Stream.Close();
                 }
             }
 
@@ -262,13 +266,12 @@ namespace Box.V2.Samples.WPF.ViewModels
                 {
                     StringBuilder _BoxFileContent = new StringBuilder();
 
-                    System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_MediaItem.Id);
-
+                    using (System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_MediaItem.Id))
                     using (var fileStream = System.IO.File.Create(System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\Media\\" + _MediaItem.Name))
                     {
                         CopyStream(_BoxFileContent_Stream, fileStream);
+                        _BoxFileContent_Stream.Close();
                     }
-                    _BoxFileContent_Stream.Close();
                 }
             }
 
@@ -326,7 +329,7 @@ namespace Box.V2.Samples.WPF.ViewModels
                     BoxFolder _RootFolder = await this.Client.FoldersManager.CreateAsync(rootRequest);
                     this.RootFolderId = _RootFolder.Id;
                 }
-                catch (BoxException e)   // BoxFolder already exists, get RootFolderId    
+                catch (BoxException e) when (e.Error is BoxConflictError<BoxFolder>)   // BoxFolder already exists, get RootFolderId    
                 {
                     // Creating a folder that already exists fails with a conflict, and the
                     // conflict carries the existing folder's id, so this serves as create-or-get.
@@ -363,7 +366,7 @@ namespace Box.V2.Samples.WPF.ViewModels
                 BoxFolder _MediaFolder = await this.Client.FoldersManager.CreateAsync(rootRequest);
                 mediaFolderId = _MediaFolder.Id;
             }
-            catch (BoxException e)   // BoxFolder already exists, get mediaFolderId    
+            catch (BoxException e) when (e.Error is BoxConflictError<BoxFolder>)   // BoxFolder already exists, get mediaFolderId    
             {
                  mediaFolderId = ((BoxConflictError<BoxFolder>)e.Error).ContextInfo.Conflicts[0].Id;
             }
@@ -397,7 +400,7 @@ namespace Box.V2.Samples.WPF.ViewModels
                 BoxFolder _MediaFolder = await this.Client.FoldersManager.CreateAsync(rootRequest);
                 photoFolderId = _MediaFolder.Id;
             }
-            catch (BoxException e)   // BoxFolder already exists, get photoFolderId    
+            catch (BoxException e) when (e.Error is BoxConflictError<BoxFolder>)   // BoxFolder already exists, get photoFolderId    
             {
                 photoFolderId = ((BoxConflictError<BoxFolder>)e.Error).ContextInfo.Conflicts[0].Id;
             }
@@ -424,11 +427,11 @@ namespace Box.V2.Samples.WPF.ViewModels
             }
         }
 
-        private void ExecuteCommand(ICommand cmd)
+        private async Task ExecuteCommand(AsyncDelegateCommand cmd)
         {
             try
             {
-                cmd.Execute(null);
+                await cmd.ExecuteAsync(null);
             }
             catch (BoxException e)
             {
