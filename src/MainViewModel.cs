@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using Box.V2.Auth;
 using Box.V2.Config;
 using Box.V2.Exceptions;
@@ -13,8 +12,6 @@ using Box.V2.Models;
 using System.Collections.ObjectModel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using System.IO;
-using System.Text;
 
 namespace Box.V2.Samples.WPF.ViewModels
 {
