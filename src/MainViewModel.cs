@@ -111,8 +111,7 @@ namespace Box.V2.Samples.WPF.ViewModels
                 using (System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_FolderItem.Id))
                 using (StreamReader _StreamReader = new StreamReader(_BoxFileContent_Stream))
                 {
-                    string _Temp_Content = _StreamReader.ReadToEnd();
-                    _BoxFileContent.Append(_Temp_Content);
+                    _BoxFileContent.Append(_StreamReader.ReadToEnd());
                     _BoxFileContent_Stream.Close();
                     _StreamReader.Close();
                 }
@@ -244,8 +243,6 @@ namespace Box.V2.Samples.WPF.ViewModels
                 BoxCollection<BoxItem> _PhotoFolderItemsCollection = await Client.FoldersManager.GetFolderItemsAsync(this.PhotoFolderId, Int32.MaxValue);
                 foreach (BoxItem _PhotoItem in _PhotoFolderItemsCollection.Entries)
                 {
-                    StringBuilder _BoxFileContent = new StringBuilder();
-                    
                     using (System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_PhotoItem.Id))
                     using (var fileStream = System.IO.File.Create(System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\Media\\" + _PhotoItem.Name))
                     {
@@ -261,8 +258,6 @@ namespace Box.V2.Samples.WPF.ViewModels
                 BoxCollection<BoxItem> _MediaFolderItemsCollection = await Client.FoldersManager.GetFolderItemsAsync(this.MediaFolderId, Int32.MaxValue);
                 foreach (BoxItem _MediaItem in _MediaFolderItemsCollection.Entries)
                 {
-                    StringBuilder _BoxFileContent = new StringBuilder();
-
                     using (System.IO.Stream _BoxFileContent_Stream = await Client.FilesManager.DownloadStreamAsync(_MediaItem.Id))
                     using (var fileStream = System.IO.File.Create(System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\Media\\" + _MediaItem.Name))
                     {
