@@ -389,8 +389,8 @@ namespace Box.V2.Samples.WPF.ViewModels
             string photoFolderId = string.Empty;
             try
             {
-                BoxFolder _MediaFolder = await this.Client.FoldersManager.CreateAsync(rootRequest);
-                photoFolderId = _MediaFolder.Id;
+                BoxFolder _PhotoFolder = await this.Client.FoldersManager.CreateAsync(rootRequest);
+                photoFolderId = _PhotoFolder.Id;
             }
             catch (BoxException e) when (e.Error is BoxConflictError<BoxFolder>)   // BoxFolder already exists, get photoFolderId    
             {
