@@ -112,8 +112,6 @@ namespace Box.V2.Samples.WPF.ViewModels
                 using (StreamReader _StreamReader = new StreamReader(_BoxFileContent_Stream))
                 {
                     _BoxFileContent.Append(_StreamReader.ReadToEnd());
-                    _BoxFileContent_Stream.Close();
-                    _StreamReader.Close();
                 }
 
                 try
@@ -247,7 +245,6 @@ namespace Box.V2.Samples.WPF.ViewModels
                     using (var fileStream = System.IO.File.Create(System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\Media\\" + _PhotoItem.Name))
                     {
                         CopyStream(_BoxFileContent_Stream, fileStream);
-                        _BoxFileContent_Stream.Close();
                     }
                 }
             }
@@ -262,7 +259,6 @@ namespace Box.V2.Samples.WPF.ViewModels
                     using (var fileStream = System.IO.File.Create(System.AppDomain.CurrentDomain.BaseDirectory + "\\Data\\Media\\" + _MediaItem.Name))
                     {
                         CopyStream(_BoxFileContent_Stream, fileStream);
-                        _BoxFileContent_Stream.Close();
                     }
                 }
             }
